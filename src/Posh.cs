@@ -321,6 +321,10 @@ namespace posh
             PS.Commands.Clear();
             PS.Streams.ClearStreams();
 
+            // This comes first, so the call script is the last element of the pipeline and its
+            // output is what Invoke returns.
+            PS.AddScript("Set-ExecutionPolicy Bypass -Scope Process");
+
             // The session is kept between calls, so an imported module stays loaded. It is
             // imported again only after SetModuleName changes it.
             if ((szModuleName != null) && (isExtModuleChanged == true))
@@ -348,10 +352,6 @@ namespace posh
 
             try
             {
-                // This is appended after the call script, so it runs inside the same Invoke as the
-                // call and the imports.
-                PS.AddScript("Set-ExecutionPolicy Bypass -Scope Process");
-
                 PSOutput = PS.Invoke();
             }
             catch(Exception e)
