@@ -326,11 +326,11 @@ namespace posh
             PS.AddScript("Set-ExecutionPolicy Bypass -Scope Process");
 
             // The session is kept between calls, so an imported module stays loaded. It is
-            // imported again only after SetModuleName changes it.
+            // imported again only after SetModuleName changes it, or after an Invoke that threw.
+            // The path goes in as an argument, so it is not expanded or re-quoted as script text.
             if ((szModuleName != null) && (isExtModuleChanged == true))
             {
-                PS.AddScript("Import-Module \"" + szModuleName + "\"");
-                isExtModuleChanged = false;
+                PS.AddScript("Import-Module $args[0]").AddArgument(szModuleName);
             }
 
             // The memory module text runs in the same session ahead of the call script, so the
@@ -338,7 +338,6 @@ namespace posh
             if ((szMemoryModuleContent != null) && (isMemoryModuleContentChanged == true))
             {
                 PS.AddScript(szMemoryModuleContent);
-                isMemoryModuleContentChanged = false;
             }
 
             PS.AddScript(szScript);
@@ -353,6 +352,11 @@ namespace posh
             try
             {
                 PSOutput = PS.Invoke();
+
+                // Cleared only once Invoke has run, so a call that throws first (a parse error)
+                // loads the module and the memory module again on the next call.
+                isExtModuleChanged = false;
+                isMemoryModuleContentChanged = false;
             }
             catch(Exception e)
             {
