@@ -353,8 +353,8 @@ namespace posh
             {
                 PSOutput = PS.Invoke();
 
-                // Cleared only once Invoke has run, so a call that throws first (a parse error)
-                // loads the module and the memory module again on the next call.
+                // Cleared only once Invoke has run, so after an Invoke that throws (a parse error,
+                // say) the next call loads the module and the memory module again.
                 isExtModuleChanged = false;
                 isMemoryModuleContentChanged = false;
             }
