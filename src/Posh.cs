@@ -96,10 +96,10 @@ namespace posh
         }
         private void Warning_DataAdded(object sender, DataAddedEventArgs e)
         {
-            PSDataCollection<WarningRecord> myInfo = (PSDataCollection<WarningRecord>)sender;
+            PSDataCollection<WarningRecord> myWarning = (PSDataCollection<WarningRecord>)sender;
             if (fnTraceCallback != null)
             {
-                fnTraceCallback(hCPPosh, TRC_WARNING, "Warning: " + myInfo[e.Index].ToString());
+                fnTraceCallback(hCPPosh, TRC_WARNING, "Warning: " + myWarning[e.Index].ToString());
             }
         }
         private void Information_DataAdded(object sender, DataAddedEventArgs e)
